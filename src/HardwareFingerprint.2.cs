@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using LicenseMode = Enums.LicenseMode;
@@ -11,6 +13,70 @@ namespace Licensing
     {
         internal sealed partial class KeyProtector
         {
+            public bool IsDarkMode;
+            public bool IsAnimated;
+            public bool IsOffline;
+            public bool AllowTrial;
+            public bool AllowUpgrade;
+            public bool AllowRemote;
+            public bool fAPOxWwhod;
+            public bool IsBeta;
+            public bool IsDimmed;
+            public bool Hidden;
+            public bool IsLocked;
+            public DateTime Created;
+            public PayloadBuffer Key = new PayloadBuffer();
+            public LicenseMode Badge;
+            public int LicenseCount;
+            public int MaxActivations;
+            public int GraceDays;
+            public byte[] Fingerprint;
+            public string Comment2;
+            public ConfigContext Document;
+            public Dictionary<string, string> Attributes = new Dictionary<string, string>();
+            public string BackgroundPath = "";
+            public string CustomerName = "";
+            public string CustomerEmail = "";
+            public string CustomerCompany = "";
+            public string Category = "";
+            public string Group = "";
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public static byte[] CompressDocument(ConfigContext context)
+            {
+                // The document's XML, GZip-compressed: the form that Qr84vYBq70 unpacks.
+                var output = new MemoryStream();
+                using (var gzip = new GZipStream(output, CompressionMode.Compress))
+                {
+                    context.Save(gzip);
+                }
+                return output.ToArray();
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public void Load(ConfigContext context)
+            {
+                // Only the six paths are read, from the same section that ApplySettings reads.
+                var section = context.r3mIoE6JKV().Ko3adgEQVL(StringTable.KX0HrYNeb(14510));
+                BackgroundPath = section.Iy4aipcOx8(nameof(BackgroundPath)) ?? "";
+                CustomerName = section.Iy4aipcOx8(nameof(CustomerName)) ?? "";
+                CustomerEmail = section.Iy4aipcOx8(nameof(CustomerEmail)) ?? "";
+                CustomerCompany = section.Iy4aipcOx8(nameof(CustomerCompany)) ?? "";
+                Category = section.Iy4aipcOx8(nameof(Category)) ?? "";
+                Group = section.Iy4aipcOx8(nameof(Group)) ?? "";
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            private static string ResolvePath(string file, string value)
+            {
+                // A relative value is taken relative to the folder of file; a rooted one stays.
+                if (Path.IsPathRooted(value))
+                {
+                    return value;
+                }
+                return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(file)), value));
+            }
+
             [MethodImpl(MethodImplOptions.NoInlining)]
             public void ApplySettings(ConfigContext context)
             {
@@ -603,6 +669,14 @@ namespace Licensing
                     Group = ResolvePath(path, Group);
                 }
             }
+        }
+
+        private struct ThreadHandle
+        {
+        }
+
+        private struct SecurityDescriptor
+        {
         }
 
         /// <summary>

@@ -5,10 +5,16 @@ namespace Licensing {
     using System.Data;
     using System.IO;
     using System.Text;
+    using System.IO.Compression;
+    using System.Xml.Linq;
 
     using System.Security.Cryptography;
 
     internal sealed partial class HardwareFingerprint {
+        private static bool serialLoaded;
+        private static bool pEgod2xhCF;
+        private static string wK7ogFTOWT;
+        private static string cachedSerialAlt;
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void SaveProtectedFile(string path) {
@@ -457,6 +463,82 @@ namespace Licensing {
                 }
             }
             return cachedSerialAlt;
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static ConfigContext FExo8L40w3() {
+            // A new settings document that holds this machine's hashed key.
+            XElement root = new XElement("root", new XElement(StringTable.KX0HrYNeb(14510), new XElement("HardwareId", HashIdentifierChain(true, true, true, true))));
+            MemoryStream stream = new MemoryStream();
+            root.Save(stream);
+            stream.Position = 0L;
+            return new ConfigContext(stream);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private byte[] Qr84vYBq70(MemoryStream stream, bool compressed) {
+            // All of the stream's bytes are taken, whatever its position.
+            byte[] data = stream.ToArray();
+            if (!compressed) {
+                return data;
+            }
+            MemoryStream output = new MemoryStream();
+            using (GZipStream gzip = new GZipStream(new MemoryStream(data), CompressionMode.Decompress)) {
+                gzip.CopyTo(output);
+            }
+            return output.ToArray();
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static string QueryManagementValue(string className, string propertyName) {
+            // The value of the first instance that has one, as text; "" when none has one or the
+            // query throws.
+            try {
+                foreach (System.Management.ManagementObject instance in new System.Management.ManagementClass(className).GetInstances()) {
+                    System.Management.PropertyData property = instance.Properties[propertyName];
+                    if (property != null && property.Value != null) {
+                        return property.Value.ToString();
+                    }
+                }
+            } catch {
+            }
+            return "";
+        }
+
+        private static string bd1osHKWZC() {
+            return QueryManagementValue("Win32_Processor", "ProcessorId");
+        }
+
+        private static string Y8So0sNJDc() {
+            return QueryManagementValue("Win32_BaseBoard", "SerialNumber");
+        }
+
+        private static string p5noT06fHL() {
+            return QueryManagementValue("Win32_BIOS", "SerialNumber");
+        }
+
+        private static string LQMoY4dbvr() {
+            return QueryManagementValue("Win32_NetworkAdapterConfiguration", "MACAddress");
+        }
+
+        private static string nHxoWTNpuP() {
+            return QueryManagementValue("Win32_ComputerSystemProduct", "UUID");
+        }
+
+        private static string uoeoJM9GSa() {
+            return QueryManagementValue("Win32_OperatingSystem", "SerialNumber");
+        }
+
+        private static string Ecdo692CLx() {
+            return QueryManagementValue("Win32_ComputerSystem", "Name");
+        }
+
+        private static string knbofGU1O7() {
+            return QueryManagementValue("Win32_LogicalDisk", "VolumeSerialNumber");
+        }
+
+        private static string JNHo2w0ucG() {
+            return QueryManagementValue("Win32_PhysicalMedia", "SerialNumber");
         }
     }
 }

@@ -1,0 +1,7 @@
+namespace Enums
+{
+    internal enum LicenseMode
+    {
+        Trial_Days
+    }
+}

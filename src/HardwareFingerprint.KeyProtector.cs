@@ -44,7 +44,7 @@ namespace Licensing
             [MethodImpl(MethodImplOptions.NoInlining)]
             public static byte[] CompressDocument(ConfigContext context)
             {
-                // The document's XML, GZip-compressed: the form that Qr84vYBq70 unpacks.
+                // The document's XML, GZip-compressed: the form that Unpack reads.
                 var output = new MemoryStream();
                 using (var gzip = new GZipStream(output, CompressionMode.Compress))
                 {
@@ -424,7 +424,7 @@ namespace Licensing
                 var memoryStream = new MemoryStream();
                 memoryStream.Write(data, 0, data.Length);
                 var fingerprint = new HardwareFingerprint();
-                var array = fingerprint.Qr84vYBq70(memoryStream, true);
+                var array = fingerprint.Unpack(memoryStream, true);
                 var memoryStream2 = new MemoryStream(array.Length);
                 memoryStream2.Position = 0L;
                 memoryStream2.Write(array, 0, array.Length);
@@ -450,7 +450,7 @@ namespace Licensing
                 var memoryStream = new MemoryStream();
                 memoryStream.Write(array2, 0, array2.Length);
                 var fingerprint = new HardwareFingerprint();
-                var array3 = fingerprint.Qr84vYBq70(memoryStream, true);
+                var array3 = fingerprint.Unpack(memoryStream, true);
                 var memoryStream2 = new MemoryStream(array3.Length);
                 memoryStream2.Position = 0L;
                 memoryStream2.Write(array3, 0, array3.Length);
@@ -496,7 +496,7 @@ namespace Licensing
                 var memoryStream = new MemoryStream();
                 memoryStream.Write(array2, 0, array2.Length);
                 var fingerprint = new HardwareFingerprint();
-                var array3 = fingerprint.Qr84vYBq70(memoryStream, true);
+                var array3 = fingerprint.Unpack(memoryStream, true);
                 var memoryStream2 = new MemoryStream(array3.Length);
                 memoryStream2.Position = 0L;
                 memoryStream2.Write(array3, 0, array3.Length);
@@ -517,7 +517,7 @@ namespace Licensing
                     var memoryStream = new MemoryStream();
                     memoryStream.Write(data, 0, data.Length);
                     var fingerprint = new HardwareFingerprint();
-                    var array = fingerprint.Qr84vYBq70(memoryStream, true);
+                    var array = fingerprint.Unpack(memoryStream, true);
                     var memoryStream2 = new MemoryStream(array.Length);
                     memoryStream2.Position = 0L;
                     memoryStream2.Write(array, 0, array.Length);
@@ -553,7 +553,7 @@ namespace Licensing
                 var memoryStream3 = new MemoryStream();
                 memoryStream3.Write(data, 0, data.Length);
                 var fingerprint2 = new HardwareFingerprint();
-                var array4 = fingerprint2.Qr84vYBq70(memoryStream3, true);
+                var array4 = fingerprint2.Unpack(memoryStream3, true);
                 var memoryStream4 = new MemoryStream(array4.Length);
                 memoryStream4.Position = 0L;
                 memoryStream4.Write(array4, 0, array4.Length);
@@ -571,7 +571,7 @@ namespace Licensing
                 var memoryStream = new MemoryStream();
                 memoryStream.Write(data, 0, data.Length);
                 var fingerprint = new HardwareFingerprint();
-                var array = fingerprint.Qr84vYBq70(memoryStream, true);
+                var array = fingerprint.Unpack(memoryStream, true);
                 var memoryStream2 = new MemoryStream(array.Length);
                 memoryStream2.Position = 0L;
                 memoryStream2.Write(array, 0, array.Length);

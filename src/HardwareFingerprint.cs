@@ -12,13 +12,13 @@ namespace Licensing {
 
     internal sealed partial class HardwareFingerprint {
         private static bool serialLoaded;
-        private static bool pEgod2xhCF;
-        private static string wK7ogFTOWT;
-        private static string cachedSerialAlt;
+        private static bool filteredSerialLoaded;
+        private static string cachedSerial;
+        private static string cachedFilteredSerial;
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void SaveProtectedFile(string path) {
-            ConfigContext context = FExo8L40w3();
+            ConfigContext context = CreateKeyDocument();
             // The settings context is compressed and protected before anything touches the disk,
             // so a failure here leaves any existing file unchanged.
             byte[] data = KeyProtector.CompressDocument(context);
@@ -37,7 +37,7 @@ namespace Licensing {
             // comparable across machines that lack an identifier.
             string key = "";
             if (useFirst) {
-                key = bd1osHKWZC();
+                key = GetProcessorId();
             }
             if (useSecond) {
                 if (key.Length > 0) {
@@ -45,19 +45,19 @@ namespace Licensing {
                     // the key from starting with a separator when earlier flags are off.
                     key += StringTable.KX0HrYNeb(3494);
                 }
-                key += Y8So0sNJDc();
+                key += GetBaseBoardSerial();
             }
             if (useThird) {
                 if (key.Length > 0) {
                     key += StringTable.KX0HrYNeb(3494);
                 }
-                key += p5noT06fHL();
+                key += GetBiosSerial();
             }
             if (useFourth) {
                 if (key.Length > 0) {
                     key += StringTable.KX0HrYNeb(3494);
                 }
-                key += LQMoY4dbvr();
+                key += GetMacAddress();
             }
             return key;
         }
@@ -68,25 +68,25 @@ namespace Licensing {
             if (useFirst) {
                 // Same layout as ComposeHardwareKey, but the first part comes from a different
                 // source.
-                key = nHxoWTNpuP();
+                key = GetProductUuid();
             }
             if (useSecond) {
                 if (key.Length > 0) {
                     key += StringTable.KX0HrYNeb(3494);
                 }
-                key += Y8So0sNJDc();
+                key += GetBaseBoardSerial();
             }
             if (useThird) {
                 if (key.Length > 0) {
                     key += StringTable.KX0HrYNeb(3494);
                 }
-                key += p5noT06fHL();
+                key += GetBiosSerial();
             }
             if (useFourth) {
                 if (key.Length > 0) {
                     key += StringTable.KX0HrYNeb(3494);
                 }
-                key += LQMoY4dbvr();
+                key += GetMacAddress();
             }
             return key;
         }
@@ -99,25 +99,25 @@ namespace Licensing {
             string key = "";
 
             if (useFirst) {
-                key = bd1osHKWZC();
+                key = GetProcessorId();
             }
             if (useSecond) {
                 if (key.Length > 0) {
                     key += StringTable.KX0HrYNeb(3494);
                 }
-                key += uoeoJM9GSa();
+                key += GetOperatingSystemSerial();
             }
             if (useThird) {
                 if (key.Length > 0) {
                     key += StringTable.KX0HrYNeb(3494);
                 }
-                key += Ecdo692CLx();
+                key += GetComputerName();
             }
             if (useFourth) {
                 if (key.Length > 0) {
                     key += StringTable.KX0HrYNeb(3494);
                 }
-                key += nHxoWTNpuP();
+                key += GetProductUuid();
             }
             return key;
         }
@@ -127,19 +127,19 @@ namespace Licensing {
             string key = "";
 
             if (useFirst) {
-                key = bd1osHKWZC();
+                key = GetProcessorId();
             }
             if (useSecond) {
                 if (key.Length > 0) {
                     key += StringTable.KX0HrYNeb(3494);
                 }
-                key += uoeoJM9GSa();
+                key += GetOperatingSystemSerial();
             }
             if (useThird) {
                 if (key.Length > 0) {
                     key += StringTable.KX0HrYNeb(3494);
                 }
-                key += Ecdo692CLx();
+                key += GetComputerName();
             }
             if (useFourth) {
                 if (key.Length > 0) {
@@ -164,7 +164,7 @@ namespace Licensing {
                 // Each enabled segment keeps only bytes 3 and 11 of the hash, each formatted with
                 // the shared format string and followed by the separator. The hash result must be
                 // at least 16 bytes long, because the fallback branches read index 15.
-                firstHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(bd1osHKWZC()));
+                firstHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetProcessorId()));
                 key += firstHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + firstHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
 
@@ -176,7 +176,7 @@ namespace Licensing {
             byte[] secondHash;
             byte[] secondFallback;
             if (useSecond) {
-                secondHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(uoeoJM9GSa()));
+                secondHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetOperatingSystemSerial()));
                 key += secondHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + secondHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
@@ -191,7 +191,7 @@ namespace Licensing {
             byte[] thirdHash;
             byte[] thirdFallback;
             if (useThird) {
-                thirdHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(Ecdo692CLx()));
+                thirdHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetComputerName()));
                 key += thirdHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + thirdHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
@@ -228,7 +228,7 @@ namespace Licensing {
             RSACryptoServiceProvider.UseMachineKeyStore = true;
             byte[] firstHash;
             if (useFirst) {
-                firstHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(bd1osHKWZC()));
+                firstHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetProcessorId()));
                 key += firstHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + firstHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
 
@@ -238,7 +238,7 @@ namespace Licensing {
             byte[] secondHash;
             byte[] secondFallback;
             if (useSecond) {
-                secondHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(uoeoJM9GSa()));
+                secondHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetOperatingSystemSerial()));
                 key += secondHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + secondHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
@@ -249,7 +249,7 @@ namespace Licensing {
             byte[] thirdHash;
             byte[] thirdFallback;
             if (useThird) {
-                thirdHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(Ecdo692CLx()));
+                thirdHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetComputerName()));
                 key += thirdHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + thirdHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
@@ -262,7 +262,7 @@ namespace Licensing {
             if (useFourth) {
                 // Identical to HashIdentifierChain except for the fourth identifier source. Keys
                 // from the two methods match only when the fourth segment is disabled.
-                fourthHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(knbofGU1O7()));
+                fourthHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetVolumeSerial()));
                 key += fourthHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + fourthHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
@@ -283,7 +283,7 @@ namespace Licensing {
             RSACryptoServiceProvider.UseMachineKeyStore = true;
             byte[] firstHash;
             if (useFirst) {
-                firstHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(bd1osHKWZC()));
+                firstHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetProcessorId()));
                 key += firstHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + firstHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
 
@@ -293,7 +293,7 @@ namespace Licensing {
             byte[] secondHash;
             byte[] secondFallback;
             if (useSecond) {
-                secondHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(uoeoJM9GSa()));
+                secondHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetOperatingSystemSerial()));
                 key += secondHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + secondHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
@@ -304,7 +304,7 @@ namespace Licensing {
             byte[] thirdHash;
             byte[] thirdFallback;
             if (useThird) {
-                thirdHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(Ecdo692CLx()));
+                thirdHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetComputerName()));
                 key += thirdHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + thirdHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
@@ -316,7 +316,7 @@ namespace Licensing {
             byte[] fourthFallback;
             if (useFourth) {
                 // Identical to the other chain methods except for the fourth identifier source.
-                fourthHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(JNHo2w0ucG()));
+                fourthHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetPhysicalMediaSerial()));
                 key += fourthHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + fourthHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
@@ -384,36 +384,36 @@ namespace Licensing {
                     if (serial == string.Empty) {
                         serial = "";
                     }
-                    wK7ogFTOWT = serial;
+                    cachedSerial = serial;
                     {
                         string[] parts;
                         // Keep only the text after the last backslash. A value without a backslash
                         // is kept whole, and Split always returns at least one element, so the
                         // index is valid.
-                        if (wK7ogFTOWT.Length > 0) {
-                            string source = wK7ogFTOWT;
+                        if (cachedSerial.Length > 0) {
+                            string source = cachedSerial;
                             char[] separators = new char[1];
                             separators[0] = '\\';
                             parts = source.Split(separators);
-                            wK7ogFTOWT = parts[parts.Length - 1];
+                            cachedSerial = parts[parts.Length - 1];
                         }
                     }
                 } catch {
                     // Any failure of the management query yields an empty serial. A caller that
                     // enables this segment then gets no text for it, and in the Compose methods no
                     // separator before it.
-                    wK7ogFTOWT = "";
+                    cachedSerial = "";
                 }
             }
-            return wK7ogFTOWT;
+            return cachedSerial;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static string QueryManagementSerialFiltered() {
             // This uses its own flag and cache, so both serial variants can hold different values
             // within one process.
-            if (!pEgod2xhCF) {
-                pEgod2xhCF = true;
+            if (!filteredSerialLoaded) {
+                filteredSerialLoaded = true;
                 try {
                     string serial = string.Empty;
                     System.Management.ManagementClass managementClass = new System.Management.ManagementClass(StringTable.KX0HrYNeb(3522));
@@ -447,26 +447,26 @@ namespace Licensing {
                     if (serial == string.Empty) {
                         serial = "";
                     }
-                    cachedSerialAlt = serial;
+                    cachedFilteredSerial = serial;
                     {
                         string[] parts;
-                        if (cachedSerialAlt.Length > 0) {
-                            string source = cachedSerialAlt;
+                        if (cachedFilteredSerial.Length > 0) {
+                            string source = cachedFilteredSerial;
                             char[] separators = new char[1];
                             separators[0] = '\\';
                             parts = source.Split(separators);
-                            cachedSerialAlt = parts[parts.Length - 1];
+                            cachedFilteredSerial = parts[parts.Length - 1];
                         }
                     }
                 } catch {
-                    cachedSerialAlt = "";
+                    cachedFilteredSerial = "";
                 }
             }
-            return cachedSerialAlt;
+            return cachedFilteredSerial;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static ConfigContext FExo8L40w3() {
+        private static ConfigContext CreateKeyDocument() {
             // A new settings document that holds this machine's hashed key.
             XElement root = new XElement("root", new XElement(StringTable.KX0HrYNeb(14510), new XElement("HardwareId", HashIdentifierChain(true, true, true, true))));
             MemoryStream stream = new MemoryStream();
@@ -476,7 +476,7 @@ namespace Licensing {
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private byte[] Qr84vYBq70(MemoryStream stream, bool compressed) {
+        private byte[] Unpack(MemoryStream stream, bool compressed) {
             // All of the stream's bytes are taken, whatever its position.
             byte[] data = stream.ToArray();
             if (!compressed) {
@@ -505,39 +505,39 @@ namespace Licensing {
             return "";
         }
 
-        private static string bd1osHKWZC() {
+        private static string GetProcessorId() {
             return QueryManagementValue("Win32_Processor", "ProcessorId");
         }
 
-        private static string Y8So0sNJDc() {
+        private static string GetBaseBoardSerial() {
             return QueryManagementValue("Win32_BaseBoard", "SerialNumber");
         }
 
-        private static string p5noT06fHL() {
+        private static string GetBiosSerial() {
             return QueryManagementValue("Win32_BIOS", "SerialNumber");
         }
 
-        private static string LQMoY4dbvr() {
+        private static string GetMacAddress() {
             return QueryManagementValue("Win32_NetworkAdapterConfiguration", "MACAddress");
         }
 
-        private static string nHxoWTNpuP() {
+        private static string GetProductUuid() {
             return QueryManagementValue("Win32_ComputerSystemProduct", "UUID");
         }
 
-        private static string uoeoJM9GSa() {
+        private static string GetOperatingSystemSerial() {
             return QueryManagementValue("Win32_OperatingSystem", "SerialNumber");
         }
 
-        private static string Ecdo692CLx() {
+        private static string GetComputerName() {
             return QueryManagementValue("Win32_ComputerSystem", "Name");
         }
 
-        private static string knbofGU1O7() {
+        private static string GetVolumeSerial() {
             return QueryManagementValue("Win32_LogicalDisk", "VolumeSerialNumber");
         }
 
-        private static string JNHo2w0ucG() {
+        private static string GetPhysicalMediaSerial() {
             return QueryManagementValue("Win32_PhysicalMedia", "SerialNumber");
         }
     }

@@ -20,7 +20,7 @@ namespace Licensing
             document.Load(path);
         }
 
-        public ConfigSection r3mIoE6JKV()
+        public ConfigSection GetRoot()
         {
             return new ConfigSection(document.DocumentElement);
         }
@@ -43,13 +43,13 @@ namespace Licensing
             this.element = element;
         }
 
-        public ConfigSection Ko3adgEQVL(string name)
+        public ConfigSection GetSection(string name)
         {
             var child = element[name];
             return child == null ? null : new ConfigSection(child);
         }
 
-        public string Iy4aipcOx8(string name)
+        public string GetValue(string name)
         {
             var child = element[name];
             return child == null ? null : child.InnerText;

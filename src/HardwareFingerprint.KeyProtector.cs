@@ -57,13 +57,13 @@ namespace Licensing
             public void Load(ConfigContext context)
             {
                 // Only the six paths are read, from the same section that ApplySettings reads.
-                var section = context.r3mIoE6JKV().Ko3adgEQVL(StringTable.KX0HrYNeb(14510));
-                BackgroundPath = section.Iy4aipcOx8(nameof(BackgroundPath)) ?? "";
-                CustomerName = section.Iy4aipcOx8(nameof(CustomerName)) ?? "";
-                CustomerEmail = section.Iy4aipcOx8(nameof(CustomerEmail)) ?? "";
-                CustomerCompany = section.Iy4aipcOx8(nameof(CustomerCompany)) ?? "";
-                Category = section.Iy4aipcOx8(nameof(Category)) ?? "";
-                Group = section.Iy4aipcOx8(nameof(Group)) ?? "";
+                var section = context.GetRoot().GetSection(StringTable.KX0HrYNeb(14510));
+                BackgroundPath = section.GetValue(nameof(BackgroundPath)) ?? "";
+                CustomerName = section.GetValue(nameof(CustomerName)) ?? "";
+                CustomerEmail = section.GetValue(nameof(CustomerEmail)) ?? "";
+                CustomerCompany = section.GetValue(nameof(CustomerCompany)) ?? "";
+                Category = section.GetValue(nameof(Category)) ?? "";
+                Group = section.GetValue(nameof(Group)) ?? "";
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -82,15 +82,15 @@ namespace Licensing
             {
                 // Every setting below is read from this one section, so all keys are looked up
                 // within it.
-                ConfigSection section = context.r3mIoE6JKV().Ko3adgEQVL(StringTable.KX0HrYNeb(14510));
+                ConfigSection section = context.GetRoot().GetSection(StringTable.KX0HrYNeb(14510));
                 try
                 {
                     // Unlike the other flags, this one also needs a non-empty value. An absent or
                     // empty value leaves IsDarkMode as it was, and only a value that fails to
                     // parse sets it to false.
-                    if (section.Iy4aipcOx8(StringTable.KX0HrYNeb(12508)) != null && section.Iy4aipcOx8(StringTable.KX0HrYNeb(12508)).Length > 0)
+                    if (section.GetValue(StringTable.KX0HrYNeb(12508)) != null && section.GetValue(StringTable.KX0HrYNeb(12508)).Length > 0)
                     {
-                        IsDarkMode = bool.Parse(section.Iy4aipcOx8(StringTable.KX0HrYNeb(12508)));
+                        IsDarkMode = bool.Parse(section.GetValue(StringTable.KX0HrYNeb(12508)));
                     }
                 }
                 catch
@@ -100,15 +100,15 @@ namespace Licensing
 
                 try
                 {
-                    if (section.Iy4aipcOx8(StringTable.KX0HrYNeb(12550)) != null)
+                    if (section.GetValue(StringTable.KX0HrYNeb(12550)) != null)
                     {
                         // The date must be in yyyyMMdd form with at least eight characters, e.g.
                         // "20240315" gives year 2024, month 03, day 15. A shorter or invalid value
                         // throws, the empty catch swallows it, and Created keeps its previous
                         // value.
-                        string year = section.Iy4aipcOx8(StringTable.KX0HrYNeb(12550)).Substring(0, 4);
-                        string month = section.Iy4aipcOx8(StringTable.KX0HrYNeb(12550)).Substring(4, 2);
-                        string day = section.Iy4aipcOx8(StringTable.KX0HrYNeb(12550)).Substring(6, 2);
+                        string year = section.GetValue(StringTable.KX0HrYNeb(12550)).Substring(0, 4);
+                        string month = section.GetValue(StringTable.KX0HrYNeb(12550)).Substring(4, 2);
+                        string day = section.GetValue(StringTable.KX0HrYNeb(12550)).Substring(6, 2);
                         Created = new DateTime(Convert.ToInt32(year), Convert.ToInt32(month), Convert.ToInt32(day));
                     }
                 }
@@ -118,13 +118,13 @@ namespace Licensing
 
                 // This call is not wrapped in try, so anything it throws stops ApplySettings here.
                 // The flags below are then never applied.
-                Key.CGuMJY5QKl(section.Iy4aipcOx8(StringTable.KX0HrYNeb(11340)));
+                Key.FromXmlString(section.GetValue(StringTable.KX0HrYNeb(11340)));
 
                 try
                 {
-                    if (section.Iy4aipcOx8(StringTable.KX0HrYNeb(13562)) != null)
+                    if (section.GetValue(StringTable.KX0HrYNeb(13562)) != null)
                     {
-                        IsAnimated = bool.Parse(section.Iy4aipcOx8(StringTable.KX0HrYNeb(13562)));
+                        IsAnimated = bool.Parse(section.GetValue(StringTable.KX0HrYNeb(13562)));
                     }
                     else
                     {
@@ -138,9 +138,9 @@ namespace Licensing
 
                 try
                 {
-                    if (section.Iy4aipcOx8(StringTable.KX0HrYNeb(12352)) != null)
+                    if (section.GetValue(StringTable.KX0HrYNeb(12352)) != null)
                     {
-                        IsOffline = bool.Parse(section.Iy4aipcOx8(StringTable.KX0HrYNeb(12352)));
+                        IsOffline = bool.Parse(section.GetValue(StringTable.KX0HrYNeb(12352)));
                     }
                     else
                     {
@@ -154,9 +154,9 @@ namespace Licensing
 
                 try
                 {
-                    if (section.Iy4aipcOx8(StringTable.KX0HrYNeb(12390)) != null)
+                    if (section.GetValue(StringTable.KX0HrYNeb(12390)) != null)
                     {
-                        AllowTrial = bool.Parse(section.Iy4aipcOx8(StringTable.KX0HrYNeb(12390)));
+                        AllowTrial = bool.Parse(section.GetValue(StringTable.KX0HrYNeb(12390)));
                     }
                     else
                     {
@@ -172,9 +172,9 @@ namespace Licensing
 
                 try
                 {
-                    if (section.Iy4aipcOx8(StringTable.KX0HrYNeb(12428)) != null)
+                    if (section.GetValue(StringTable.KX0HrYNeb(12428)) != null)
                     {
-                        AllowUpgrade = bool.Parse(section.Iy4aipcOx8(StringTable.KX0HrYNeb(12428)));
+                        AllowUpgrade = bool.Parse(section.GetValue(StringTable.KX0HrYNeb(12428)));
                     }
                     else
                     {
@@ -188,9 +188,9 @@ namespace Licensing
 
                 try
                 {
-                    if (section.Iy4aipcOx8(StringTable.KX0HrYNeb(12470)) != null)
+                    if (section.GetValue(StringTable.KX0HrYNeb(12470)) != null)
                     {
-                        AllowRemote = bool.Parse(section.Iy4aipcOx8(StringTable.KX0HrYNeb(12470)));
+                        AllowRemote = bool.Parse(section.GetValue(StringTable.KX0HrYNeb(12470)));
                     }
                     else
                     {
@@ -204,9 +204,9 @@ namespace Licensing
 
                 try
                 {
-                    if (section.Iy4aipcOx8(StringTable.KX0HrYNeb(13612)) != null)
+                    if (section.GetValue(StringTable.KX0HrYNeb(13612)) != null)
                     {
-                        fAPOxWwhod = bool.Parse(section.Iy4aipcOx8(StringTable.KX0HrYNeb(13612)));
+                        fAPOxWwhod = bool.Parse(section.GetValue(StringTable.KX0HrYNeb(13612)));
                     }
                     else
                     {
@@ -220,11 +220,11 @@ namespace Licensing
 
                 try
                 {
-                    if (section.Iy4aipcOx8(StringTable.KX0HrYNeb(13666)) != null)
+                    if (section.GetValue(StringTable.KX0HrYNeb(13666)) != null)
                     {
                         Badge =
                             (LicenseMode)
-                            Enum.Parse(typeof (LicenseMode), section.Iy4aipcOx8(StringTable.KX0HrYNeb(13666)));
+                            Enum.Parse(typeof (LicenseMode), section.GetValue(StringTable.KX0HrYNeb(13666)));
                     }
                     else
                     {
@@ -240,9 +240,9 @@ namespace Licensing
 
                 try
                 {
-                    if (section.Iy4aipcOx8(StringTable.KX0HrYNeb(13716)) != null)
+                    if (section.GetValue(StringTable.KX0HrYNeb(13716)) != null)
                     {
-                        LicenseCount = Convert.ToInt32(section.Iy4aipcOx8(StringTable.KX0HrYNeb(13716)));
+                        LicenseCount = Convert.ToInt32(section.GetValue(StringTable.KX0HrYNeb(13716)));
                     }
                     else
                     {
@@ -258,9 +258,9 @@ namespace Licensing
 
                 try
                 {
-                    if (section.Iy4aipcOx8(StringTable.KX0HrYNeb(13348)) != null)
+                    if (section.GetValue(StringTable.KX0HrYNeb(13348)) != null)
                     {
-                        IsBeta = bool.Parse(section.Iy4aipcOx8(StringTable.KX0HrYNeb(13348)));
+                        IsBeta = bool.Parse(section.GetValue(StringTable.KX0HrYNeb(13348)));
                     }
                     else
                     {
@@ -274,9 +274,9 @@ namespace Licensing
 
                 try
                 {
-                    if (section.Iy4aipcOx8(StringTable.KX0HrYNeb(13410)) != null)
+                    if (section.GetValue(StringTable.KX0HrYNeb(13410)) != null)
                     {
-                        IsDimmed = bool.Parse(section.Iy4aipcOx8(StringTable.KX0HrYNeb(13410)));
+                        IsDimmed = bool.Parse(section.GetValue(StringTable.KX0HrYNeb(13410)));
                     }
                     else
                     {
@@ -294,20 +294,20 @@ namespace Licensing
                 if (!IsDimmed)
                 {
                     Fingerprint =
-                        Convert.FromBase64String(section.Iy4aipcOx8(StringTable.KX0HrYNeb(14546)));
+                        Convert.FromBase64String(section.GetValue(StringTable.KX0HrYNeb(14546)));
                 }
                 else
                 {
                     // When dimmed, which is also the default when the flag is absent, the stored
                     // fingerprint is ignored and a fresh one is generated.
-                    Fingerprint = new PayloadBuffer().A7vMFnjwj1();
+                    Fingerprint = new PayloadBuffer().CreateRandomBytes();
                 }
 
                 try
                 {
-                    if (section.Iy4aipcOx8(StringTable.KX0HrYNeb(13482)) != null)
+                    if (section.GetValue(StringTable.KX0HrYNeb(13482)) != null)
                     {
-                        Hidden = bool.Parse(section.Iy4aipcOx8(StringTable.KX0HrYNeb(13482)));
+                        Hidden = bool.Parse(section.GetValue(StringTable.KX0HrYNeb(13482)));
                     }
                     else
                     {
@@ -321,9 +321,9 @@ namespace Licensing
 
                 try
                 {
-                    if (section.Iy4aipcOx8(StringTable.KX0HrYNeb(13038)) != null)
+                    if (section.GetValue(StringTable.KX0HrYNeb(13038)) != null)
                     {
-                        MaxActivations = Convert.ToInt32(section.Iy4aipcOx8(StringTable.KX0HrYNeb(13038)));
+                        MaxActivations = Convert.ToInt32(section.GetValue(StringTable.KX0HrYNeb(13038)));
                     }
                     else
                     {
@@ -337,9 +337,9 @@ namespace Licensing
 
                 try
                 {
-                    if (section.Iy4aipcOx8(StringTable.KX0HrYNeb(13086)) != null)
+                    if (section.GetValue(StringTable.KX0HrYNeb(13086)) != null)
                     {
-                        GraceDays = Convert.ToInt32(section.Iy4aipcOx8(StringTable.KX0HrYNeb(13086)));
+                        GraceDays = Convert.ToInt32(section.GetValue(StringTable.KX0HrYNeb(13086)));
                     }
                     else
                     {
@@ -356,7 +356,7 @@ namespace Licensing
                 {
                     // A missing value leaves Comment2 null rather than empty. The empty string is
                     // only set if the lookup itself throws.
-                    Comment2 = section.Iy4aipcOx8(StringTable.KX0HrYNeb(14466));
+                    Comment2 = section.GetValue(StringTable.KX0HrYNeb(14466));
                 }
                 catch
                 {
@@ -368,9 +368,9 @@ namespace Licensing
                     // Document is cleared first, so a malformed value below leaves it null instead
                     // of stale.
                     Document = null;
-                    if (section.Iy4aipcOx8(StringTable.KX0HrYNeb(14594)) != null)
+                    if (section.GetValue(StringTable.KX0HrYNeb(14594)) != null)
                     {
-                        var encoded = section.Iy4aipcOx8(StringTable.KX0HrYNeb(14594));
+                        var encoded = section.GetValue(StringTable.KX0HrYNeb(14594));
                         // Each byte is written as exactly three decimal digits, e.g. "072101255"
                         // gives bytes 72, 101 and 255. One or two trailing characters are ignored.
                         // A group above 255 or a non-digit throws, and Document stays null.
@@ -399,7 +399,7 @@ namespace Licensing
                     // list empty. An exception partway keeps the pairs already added.
                     Attributes.Clear();
                     var raw =
-                        section.Iy4aipcOx8(StringTable.KX0HrYNeb(11548));
+                        section.GetValue(StringTable.KX0HrYNeb(11548));
                     var text = raw;
                     var array = text.Split('|');
                     // Items form key|value pairs and an odd last item is dropped, e.g. "a|b|c"
@@ -524,12 +524,12 @@ namespace Licensing
                     memoryStream2.Position = 0L;
                     var context = new ConfigContext(memoryStream2);
                     memoryStream2.Close();
-                    var section = context.r3mIoE6JKV().Ko3adgEQVL(StringTable.KX0HrYNeb(14634));
+                    var section = context.GetRoot().GetSection(StringTable.KX0HrYNeb(14634));
                     var array2 =
-                        Convert.FromBase64String(section.Iy4aipcOx8(StringTable.KX0HrYNeb(14682)));
+                        Convert.FromBase64String(section.GetValue(StringTable.KX0HrYNeb(14682)));
                     var array3 =
-                        Convert.FromBase64String(section.Iy4aipcOx8(StringTable.KX0HrYNeb(14712)));
-                    if (PayloadBuffer.NaqMiO7p7t(keySource.Key.JByMtU6p33(), array2, array3))
+                        Convert.FromBase64String(section.GetValue(StringTable.KX0HrYNeb(14712)));
+                    if (PayloadBuffer.VerifyData(keySource.Key.GetKey(), array2, array3))
                     {
                         // The inner call sets IsLocked to false, and the line after it sets
                         // IsLocked back to true.
@@ -539,9 +539,9 @@ namespace Licensing
                     {
                         // On a failed check no settings are applied and the current key is cleared
                         // and replaced with an empty one.
-                        if (Key != null && Key.JByMtU6p33() != null)
+                        if (Key != null && Key.GetKey() != null)
                         {
-                            Key.JByMtU6p33().Clear();
+                            Key.GetKey().Clear();
                         }
                         Key = new PayloadBuffer();
                     }
@@ -599,9 +599,9 @@ namespace Licensing
                 {
                     // Clearing happens before the key is replaced, so the old buffer is emptied
                     // even if something else still holds a reference to it.
-                    if (Key != null && Key.JByMtU6p33() != null)
+                    if (Key != null && Key.GetKey() != null)
                     {
-                        Key.JByMtU6p33().Clear();
+                        Key.GetKey().Clear();
                     }
                     Key = new PayloadBuffer();
                 }
@@ -618,9 +618,9 @@ namespace Licensing
                 }
                 catch
                 {
-                    if (Key != null && Key.JByMtU6p33() != null)
+                    if (Key != null && Key.GetKey() != null)
                     {
-                        Key.JByMtU6p33().Clear();
+                        Key.GetKey().Clear();
                     }
                     Key = new PayloadBuffer();
                 }

@@ -164,7 +164,7 @@ namespace Licensing {
                 // Each enabled segment keeps only bytes 3 and 11 of the hash, each formatted with
                 // the shared format string and followed by the separator. The hash result must be
                 // at least 16 bytes long, because the fallback branches read index 15.
-                firstHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetProcessorId()));
+                firstHash = StringTable.ComputeHash(Encoding.Unicode.GetBytes(GetProcessorId()));
                 key += firstHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + firstHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
 
@@ -176,7 +176,7 @@ namespace Licensing {
             byte[] secondHash;
             byte[] secondFallback;
             if (useSecond) {
-                secondHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetOperatingSystemSerial()));
+                secondHash = StringTable.ComputeHash(Encoding.Unicode.GetBytes(GetOperatingSystemSerial()));
                 key += secondHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + secondHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
@@ -184,18 +184,18 @@ namespace Licensing {
                 // earlier segment. Each position picks different bytes (15/7, 2/14, 1/9), so two
                 // disabled positions do not produce the same pair. Reordering segments or changing
                 // these indices changes every key already issued.
-                secondFallback = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(key));
+                secondFallback = StringTable.ComputeHash(Encoding.Unicode.GetBytes(key));
                 key += secondFallback[15].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + secondFallback[7].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             }
             byte[] thirdHash;
             byte[] thirdFallback;
             if (useThird) {
-                thirdHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetComputerName()));
+                thirdHash = StringTable.ComputeHash(Encoding.Unicode.GetBytes(GetComputerName()));
                 key += thirdHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + thirdHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
-                thirdFallback = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(key));
+                thirdFallback = StringTable.ComputeHash(Encoding.Unicode.GetBytes(key));
                 key += thirdFallback[2].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + thirdFallback[14].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             }
@@ -205,17 +205,17 @@ namespace Licensing {
                 // This is the only segment that differs from the other chain methods. It uses the
                 // serial lookup without the extra rejection rule, cached separately from
                 // QueryManagementSerial.
-                fourthHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(QueryManagementSerialFiltered()));
+                fourthHash = StringTable.ComputeHash(Encoding.Unicode.GetBytes(QueryManagementSerialFiltered()));
                 key += fourthHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + fourthHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
-                fourthFallback = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(key));
+                fourthFallback = StringTable.ComputeHash(Encoding.Unicode.GetBytes(key));
                 key += fourthFallback[1].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + fourthFallback[9].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             }
             // The trailing two bytes are a check value over the whole key with its separators. It
             // carries no separator, so the key always ends in these four format fields.
-            byte[] finalHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(key));
+            byte[] finalHash = StringTable.ComputeHash(Encoding.Unicode.GetBytes(key));
             key += finalHash[1].ToString(StringTable.KX0HrYNeb(3500));
             key += finalHash[9].ToString(StringTable.KX0HrYNeb(3500));
             return key;
@@ -228,7 +228,7 @@ namespace Licensing {
             RSACryptoServiceProvider.UseMachineKeyStore = true;
             byte[] firstHash;
             if (useFirst) {
-                firstHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetProcessorId()));
+                firstHash = StringTable.ComputeHash(Encoding.Unicode.GetBytes(GetProcessorId()));
                 key += firstHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + firstHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
 
@@ -238,22 +238,22 @@ namespace Licensing {
             byte[] secondHash;
             byte[] secondFallback;
             if (useSecond) {
-                secondHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetOperatingSystemSerial()));
+                secondHash = StringTable.ComputeHash(Encoding.Unicode.GetBytes(GetOperatingSystemSerial()));
                 key += secondHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + secondHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
-                secondFallback = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(key));
+                secondFallback = StringTable.ComputeHash(Encoding.Unicode.GetBytes(key));
                 key += secondFallback[15].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + secondFallback[7].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             }
             byte[] thirdHash;
             byte[] thirdFallback;
             if (useThird) {
-                thirdHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetComputerName()));
+                thirdHash = StringTable.ComputeHash(Encoding.Unicode.GetBytes(GetComputerName()));
                 key += thirdHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + thirdHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
-                thirdFallback = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(key));
+                thirdFallback = StringTable.ComputeHash(Encoding.Unicode.GetBytes(key));
                 key += thirdFallback[2].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + thirdFallback[14].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             }
@@ -262,15 +262,15 @@ namespace Licensing {
             if (useFourth) {
                 // Identical to HashIdentifierChain except for the fourth identifier source. Keys
                 // from the two methods match only when the fourth segment is disabled.
-                fourthHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetVolumeSerial()));
+                fourthHash = StringTable.ComputeHash(Encoding.Unicode.GetBytes(GetVolumeSerial()));
                 key += fourthHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + fourthHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
-                fourthFallback = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(key));
+                fourthFallback = StringTable.ComputeHash(Encoding.Unicode.GetBytes(key));
                 key += fourthFallback[1].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + fourthFallback[9].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             }
-            byte[] finalHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(key));
+            byte[] finalHash = StringTable.ComputeHash(Encoding.Unicode.GetBytes(key));
             key += finalHash[1].ToString(StringTable.KX0HrYNeb(3500));
             key += finalHash[9].ToString(StringTable.KX0HrYNeb(3500));
             return key;
@@ -283,7 +283,7 @@ namespace Licensing {
             RSACryptoServiceProvider.UseMachineKeyStore = true;
             byte[] firstHash;
             if (useFirst) {
-                firstHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetProcessorId()));
+                firstHash = StringTable.ComputeHash(Encoding.Unicode.GetBytes(GetProcessorId()));
                 key += firstHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + firstHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
 
@@ -293,22 +293,22 @@ namespace Licensing {
             byte[] secondHash;
             byte[] secondFallback;
             if (useSecond) {
-                secondHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetOperatingSystemSerial()));
+                secondHash = StringTable.ComputeHash(Encoding.Unicode.GetBytes(GetOperatingSystemSerial()));
                 key += secondHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + secondHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
-                secondFallback = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(key));
+                secondFallback = StringTable.ComputeHash(Encoding.Unicode.GetBytes(key));
                 key += secondFallback[15].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + secondFallback[7].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             }
             byte[] thirdHash;
             byte[] thirdFallback;
             if (useThird) {
-                thirdHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetComputerName()));
+                thirdHash = StringTable.ComputeHash(Encoding.Unicode.GetBytes(GetComputerName()));
                 key += thirdHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + thirdHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
-                thirdFallback = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(key));
+                thirdFallback = StringTable.ComputeHash(Encoding.Unicode.GetBytes(key));
                 key += thirdFallback[2].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + thirdFallback[14].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             }
@@ -316,15 +316,15 @@ namespace Licensing {
             byte[] fourthFallback;
             if (useFourth) {
                 // Identical to the other chain methods except for the fourth identifier source.
-                fourthHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(GetPhysicalMediaSerial()));
+                fourthHash = StringTable.ComputeHash(Encoding.Unicode.GetBytes(GetPhysicalMediaSerial()));
                 key += fourthHash[3].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + fourthHash[11].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             } else {
-                fourthFallback = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(key));
+                fourthFallback = StringTable.ComputeHash(Encoding.Unicode.GetBytes(key));
                 key += fourthFallback[1].ToString(StringTable.KX0HrYNeb(3500));
                 key = key + fourthFallback[9].ToString(StringTable.KX0HrYNeb(3500)) + StringTable.KX0HrYNeb(3494);
             }
-            byte[] finalHash = StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(key));
+            byte[] finalHash = StringTable.ComputeHash(Encoding.Unicode.GetBytes(key));
             key += finalHash[1].ToString(StringTable.KX0HrYNeb(3500));
             key += finalHash[9].ToString(StringTable.KX0HrYNeb(3500));
             return key;

@@ -9,24 +9,24 @@ namespace Licensing
     {
         private RSACryptoServiceProvider key;
 
-        public void CGuMJY5QKl(string xml)
+        public void FromXmlString(string xml)
         {
             var provider = new RSACryptoServiceProvider();
             provider.FromXmlString(xml);
             key = provider;
         }
 
-        public RSACryptoServiceProvider JByMtU6p33()
+        public RSACryptoServiceProvider GetKey()
         {
             return key;
         }
 
-        public static bool NaqMiO7p7t(RSACryptoServiceProvider key, byte[] data, byte[] signature)
+        public static bool VerifyData(RSACryptoServiceProvider key, byte[] data, byte[] signature)
         {
             return key.VerifyData(data, "SHA1", signature);
         }
 
-        public byte[] A7vMFnjwj1()
+        public byte[] CreateRandomBytes()
         {
             var bytes = new byte[16];
             using (var random = new RNGCryptoServiceProvider())

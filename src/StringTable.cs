@@ -1,5 +1,5 @@
 // Stand-in for the hidden string table: KX0HrYNeb returns the placeholder "S" + id, never the
-// hidden text. BjkXsyRir is the real MD5 hash.
+// hidden text. ComputeHash is the real MD5 hash.
 using System.Security.Cryptography;
 
 namespace Resources2
@@ -11,7 +11,7 @@ namespace Resources2
             return "S" + id;
         }
 
-        internal static byte[] BjkXsyRir(byte[] data)
+        internal static byte[] ComputeHash(byte[] data)
         {
             using (var md5 = MD5.Create())
             {

@@ -15,7 +15,7 @@ internal static class Program
         Console.WriteLine("Hashed key:   " + HardwareFingerprint.HashIdentifierChain(true, true, true, true));
         HardwareFingerprint.SaveProtectedFile(args[0]);
         var document = new HardwareFingerprint.KeyProtector().ReadDocument(args[0]);
-        Console.WriteLine("Read back:    " + document.r3mIoE6JKV().Ko3adgEQVL(StringTable.KX0HrYNeb(14510)).Iy4aipcOx8("HardwareId"));
+        Console.WriteLine("Read back:    " + document.GetRoot().GetSection(StringTable.KX0HrYNeb(14510)).GetValue("HardwareId"));
         return 0;
     }
 }

@@ -33,9 +33,9 @@ public class HardwareKeyTests
         var segments = Segments(key);
         Assert.Equal(5, segments.Length);
         // The drive that only the upper-casing rule rejects: the filtered lookup does not apply it.
-        Assert.Equal(Pair(StringTable.BjkXsyRir(Encoding.Unicode.GetBytes("4&1A2B3C&0&000100")), 3, 11), segments[3]);
+        Assert.Equal(Pair(StringTable.ComputeHash(Encoding.Unicode.GetBytes("4&1A2B3C&0&000100")), 3, 11), segments[3]);
         var body = key.Substring(0, key.Length - segments[4].Length);
-        Assert.Equal(Pair(StringTable.BjkXsyRir(Encoding.Unicode.GetBytes(body)), 1, 9), segments[4]);
+        Assert.Equal(Pair(StringTable.ComputeHash(Encoding.Unicode.GetBytes(body)), 1, 9), segments[4]);
 
         Assert.Equal(HardwareFingerprint.HashIdentifierChain(true, true, true, false), HardwareFingerprint.HashIdentifierChainAlt(true, true, true, false));
         Assert.NotEqual(key, HardwareFingerprint.HashIdentifierChainAlt(true, true, true, true));

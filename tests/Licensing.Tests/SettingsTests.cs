@@ -28,9 +28,9 @@ public class SettingsTests
     {
         var file = Path.GetTempFileName();
         HardwareFingerprint.SaveProtectedFile(file);
-        var settings = new KeyProtector().ReadDocument(file).r3mIoE6JKV().Ko3adgEQVL("S14510");
+        var settings = new KeyProtector().ReadDocument(file).GetRoot().GetSection("S14510");
         File.Delete(file);
-        Assert.Equal(HardwareFingerprint.HashIdentifierChain(true, true, true, true), settings.Iy4aipcOx8("HardwareId"));
+        Assert.Equal(HardwareFingerprint.HashIdentifierChain(true, true, true, true), settings.GetValue("HardwareId"));
     }
 
     [Fact]
@@ -79,7 +79,7 @@ public class SettingsTests
 
         protector.LoadBytesVerified(data, false, new KeyProtector());
 
-        Assert.NotNull(protector.Key.JByMtU6p33());
+        Assert.NotNull(protector.Key.GetKey());
         Assert.True(protector.AllowTrial);
         Assert.False(protector.IsOffline);
         Assert.Equal(new DateTime(2024, 3, 15), protector.Created);
@@ -87,7 +87,7 @@ public class SettingsTests
         Assert.Equal(1, protector.LicenseCount);
         Assert.Equal("b", Assert.Single(protector.Attributes, pair => pair.Key == "aS11504").Value);
         Assert.Single(protector.Attributes);
-        Assert.Equal("x", protector.Document.r3mIoE6JKV().Iy4aipcOx8("e"));
+        Assert.Equal("x", protector.Document.GetRoot().GetValue("e"));
         Assert.Equal(fingerprint, protector.Fingerprint);
         Assert.False(protector.IsLocked);
     }
@@ -96,10 +96,10 @@ public class SettingsTests
     public void SignedDataWithAForeignSignatureIsRefused()
     {
         var keySource = new KeyProtector();
-        keySource.Key.CGuMJY5QKl(new RSACryptoServiceProvider().ToXmlString(false));
+        keySource.Key.FromXmlString(new RSACryptoServiceProvider().ToXmlString(false));
         var foreign = new RSACryptoServiceProvider();
         var protector = new KeyProtector();
-        protector.Key.CGuMJY5QKl(foreign.ToXmlString(false));
+        protector.Key.FromXmlString(foreign.ToXmlString(false));
         var payload = Pack("S14510", new XElement("S12352", "true"));
         var data = Pack("S14634",
             new XElement("S14682", Convert.ToBase64String(payload)),
@@ -108,7 +108,7 @@ public class SettingsTests
         protector.LoadBytesVerified(data, true, keySource);
 
         Assert.False(protector.IsOffline);
-        Assert.Null(protector.Key.JByMtU6p33());
+        Assert.Null(protector.Key.GetKey());
         Assert.True(protector.IsLocked);
     }
 }

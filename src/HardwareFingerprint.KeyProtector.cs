@@ -398,18 +398,15 @@ namespace Licensing
                     // Attributes are cleared before parsing, so a missing or bad value leaves the
                     // list empty. An exception partway keeps the pairs already added.
                     Attributes.Clear();
-                    var raw =
-                        section.GetValue(StringTable.KX0HrYNeb(11548));
-                    var text = raw;
-                    var array = text.Split('|');
+                    var items = section.GetValue(StringTable.KX0HrYNeb(11548)).Split('|');
                     // Items form key|value pairs and an odd last item is dropped, e.g. "a|b|c"
                     // adds only a with b. The same substitutions are applied to keys and values.
-                    for (var num = 0; num < array.Length/2; num++)
+                    for (var i = 0; i < items.Length/2; i++)
                     {
                         Attributes.Add(
-                            array[num*2].Replace(StringTable.KX0HrYNeb(11510), StringTable.KX0HrYNeb(11504))
+                            items[i*2].Replace(StringTable.KX0HrYNeb(11510), StringTable.KX0HrYNeb(11504))
                                 .Replace(StringTable.KX0HrYNeb(11526), StringTable.KX0HrYNeb(4958)),
-                            array[num*2 + 1].Replace(StringTable.KX0HrYNeb(11510), StringTable.KX0HrYNeb(11504))
+                            items[i*2 + 1].Replace(StringTable.KX0HrYNeb(11510), StringTable.KX0HrYNeb(11504))
                                 .Replace(StringTable.KX0HrYNeb(11526), StringTable.KX0HrYNeb(4958)));
                     }
                 }
@@ -443,17 +440,16 @@ namespace Licensing
             {
                 var fileStream = new FileStream(path, FileMode.Open, FileAccess.Read);
                 fileStream.Position = 0L;
-                var array = new byte[fileStream.Length];
-                fileStream.Read(array, 0, array.Length);
+                var data = new byte[fileStream.Length];
+                fileStream.Read(data, 0, data.Length);
                 fileStream.Close();
-                var array2 = array;
                 var memoryStream = new MemoryStream();
-                memoryStream.Write(array2, 0, array2.Length);
+                memoryStream.Write(data, 0, data.Length);
                 var fingerprint = new HardwareFingerprint();
-                var array3 = fingerprint.Unpack(memoryStream, true);
-                var memoryStream2 = new MemoryStream(array3.Length);
+                var array = fingerprint.Unpack(memoryStream, true);
+                var memoryStream2 = new MemoryStream(array.Length);
                 memoryStream2.Position = 0L;
-                memoryStream2.Write(array3, 0, array3.Length);
+                memoryStream2.Write(array, 0, array.Length);
                 memoryStream2.Position = 0L;
                 var context = new ConfigContext(memoryStream2);
                 memoryStream2.Close();
@@ -491,15 +487,13 @@ namespace Licensing
             {
                 // This does the same as LoadPackedBytes but skips the path resolution that
                 // LoadFile performs.
-                var array = data;
-                var array2 = array;
                 var memoryStream = new MemoryStream();
-                memoryStream.Write(array2, 0, array2.Length);
+                memoryStream.Write(data, 0, data.Length);
                 var fingerprint = new HardwareFingerprint();
-                var array3 = fingerprint.Unpack(memoryStream, true);
-                var memoryStream2 = new MemoryStream(array3.Length);
+                var array = fingerprint.Unpack(memoryStream, true);
+                var memoryStream2 = new MemoryStream(array.Length);
                 memoryStream2.Position = 0L;
-                memoryStream2.Write(array3, 0, array3.Length);
+                memoryStream2.Write(array, 0, array.Length);
                 memoryStream2.Position = 0L;
                 var context = new ConfigContext(memoryStream2);
                 memoryStream2.Close();
@@ -525,15 +519,15 @@ namespace Licensing
                     var context = new ConfigContext(memoryStream2);
                     memoryStream2.Close();
                     var section = context.GetRoot().GetSection(StringTable.KX0HrYNeb(14634));
-                    var array2 =
+                    var payload =
                         Convert.FromBase64String(section.GetValue(StringTable.KX0HrYNeb(14682)));
-                    var array3 =
+                    var signature =
                         Convert.FromBase64String(section.GetValue(StringTable.KX0HrYNeb(14712)));
-                    if (PayloadBuffer.VerifyData(keySource.Key.GetKey(), array2, array3))
+                    if (PayloadBuffer.VerifyData(keySource.Key.GetKey(), payload, signature))
                     {
                         // The inner call sets IsLocked to false, and the line after it sets
                         // IsLocked back to true.
-                        LoadWithVerification(array2, false, keySource);
+                        LoadWithVerification(payload, false, keySource);
                     }
                     else
                     {

@@ -24,7 +24,7 @@ namespace Licensing {
             byte[] data = KeyProtector.CompressDocument(context);
             // FileMode.Create truncates an existing file. If Write throws, the stream is not
             // closed until finalisation, and the file may be left partly written.
-            FileStream stream = new System.IO.FileStream(path, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite);
+            FileStream stream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite);
             stream.Write(data, 0, data.Length);
             stream.Close();
         }
@@ -370,33 +370,22 @@ namespace Licensing {
                                         serial = "";
                                     }
                                 }
-                                if (serial.Length == 0) {
-                                    serial = string.Empty;
-                                } else {
-                                    // Stop at the first instance whose value survived all the
-                                    // rejection rules.
+                                // Stop at the first instance whose value survived all the
+                                // rejection rules.
+                                if (serial.Length > 0) {
                                     break;
                                 }
                             }
                         } catch {
                         }
                     }
-                    if (serial == string.Empty) {
-                        serial = "";
-                    }
                     cachedSerial = serial;
-                    {
-                        string[] parts;
-                        // Keep only the text after the last backslash. A value without a backslash
-                        // is kept whole, and Split always returns at least one element, so the
-                        // index is valid.
-                        if (cachedSerial.Length > 0) {
-                            string source = cachedSerial;
-                            char[] separators = new char[1];
-                            separators[0] = '\\';
-                            parts = source.Split(separators);
-                            cachedSerial = parts[parts.Length - 1];
-                        }
+                    // Keep only the text after the last backslash. A value without a backslash
+                    // is kept whole, and Split always returns at least one element, so the
+                    // index is valid.
+                    if (cachedSerial.Length > 0) {
+                        string[] parts = cachedSerial.Split('\\');
+                        cachedSerial = parts[parts.Length - 1];
                     }
                 } catch {
                     // Any failure of the management query yields an empty serial. A caller that
@@ -435,28 +424,17 @@ namespace Licensing {
                                         serial = "";
                                     }
                                 }
-                                if (serial.Length == 0) {
-                                    serial = string.Empty;
-                                } else {
+                                if (serial.Length > 0) {
                                     break;
                                 }
                             }
                         } catch {
                         }
                     }
-                    if (serial == string.Empty) {
-                        serial = "";
-                    }
                     cachedFilteredSerial = serial;
-                    {
-                        string[] parts;
-                        if (cachedFilteredSerial.Length > 0) {
-                            string source = cachedFilteredSerial;
-                            char[] separators = new char[1];
-                            separators[0] = '\\';
-                            parts = source.Split(separators);
-                            cachedFilteredSerial = parts[parts.Length - 1];
-                        }
+                    if (cachedFilteredSerial.Length > 0) {
+                        string[] parts = cachedFilteredSerial.Split('\\');
+                        cachedFilteredSerial = parts[parts.Length - 1];
                     }
                 } catch {
                     cachedFilteredSerial = "";
